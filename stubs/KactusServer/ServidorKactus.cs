@@ -100,7 +100,8 @@ namespace KactusServer
                                 escritor.Write7BitEncodedInt(respuesta.Count);
                                 escritor.Write(respuesta.Array, respuesta.Offset, respuesta.Count);
                                 break;
-                            default: escritor.Write((byte)0x07); return;
+                            case 0x07: escritor.Write((byte)0x07); return;
+                            default: return;
                         }
                     }
                 }
