@@ -75,8 +75,6 @@ namespace KactusServer
 
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
-            if ((string)Data[0] == "")
-                return new object[0];
             return Filas(Comando((string)Data[0], Data.Skip(1).ToArray()));
         }
 
