@@ -11,9 +11,15 @@ if (!string.IsNullOrEmpty(error))
     return;
 }
 servidor.AsignaEmpresa(new object[] { "DEMO" });
-servidor.EjecutarSQL(new object[] { "CREATE TABLE IF NOT EXISTS EMPLEADOS (CODIGO INTEGER, NOMBRE TEXT)" }, out object filas, out error);
+if (servidor.EjecutarSQL(new object[] { "CREATE TABLE IF NOT EXISTS EMPLEADOS (CODIGO INTEGER, NOMBRE TEXT)" }, out object filas, out error) != 0)
+{
+    Console.WriteLine("No se pudo crear la tabla: " + error);
+    return;
+}
 object dueno = null, parametros = DBNull.Value;
-servidor.AS_ApplyUpdates("EMPLEADOS", new object[] { new object[] { 1, "Ana" }, new object[] { 2, "Luis" } }, -1, out int errores, ref dueno);
+object fallas = servidor.AS_ApplyUpdates("EMPLEADOS", new object[] { new object[] { 1, "Ana" }, new object[] { 2, "Luis" } }, -1, out int errores, ref dueno);
+if (errores > 0)
+    Console.WriteLine("Filas no guardadas: " + errores + ": " + string.Join("; ", (object[])fallas));
 object[] registros = (object[])servidor.AS_GetRecords("EMPLEADOS", -1, out int cuantos, 0, null, ref parametros, ref dueno);
 Console.WriteLine("Fecha del servidor: " + servidor.BuscarFechaServidor());
 foreach (object[] fila in registros)

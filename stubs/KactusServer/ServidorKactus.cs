@@ -1,11 +1,14 @@
 // Plain stand-in of the Kactus application server (an outside server that no registry serves).
 // It speaks net.tcp (.NET Message Framing, binary session encoding) on 127.0.0.1, one WCF session
-// a connection, and answers the contract IKNmRnociWCF through Sesion.
+// a connection, only over TLS, and answers the contract IKNmRnociWCF through Sesion.
 // Start: dotnet run --project stubs/KactusServer -- PORT USER PASSWORD IDLE_SECONDS
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml;
@@ -20,6 +23,8 @@ namespace KactusServer
         static readonly BufferManager Buffers = BufferManager.CreateBufferManager(0, int.MaxValue);
         static readonly Dictionary<string, MethodInfo> Operaciones = typeof(IKNmRnociWCF).GetMethods()
             .ToDictionary(m => m.GetCustomAttribute<OperationContractAttribute>().Action);
+
+        static readonly X509Certificate2 Certificado = CertificadoLocalhost();
 
         internal readonly string Usuario, Clave;
         readonly int inactividad;
@@ -57,6 +62,29 @@ namespace KactusServer
             return puerto;
         }
 
+        // El certificado TLS de localhost: creado la primera vez en el almacén My del usuario, y en su
+        // almacén Root para que el cliente de esta máquina confíe en él.
+        static X509Certificate2 CertificadoLocalhost()
+        {
+            const string sujeto = "CN=localhost, O=Kactus stand-in";
+            using X509Store propio = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+            X509Certificate2 certificado = propio.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, sujeto, false)
+                .FirstOrDefault(c => c.HasPrivateKey && c.NotAfter > DateTime.Now.AddDays(1));
+            if (certificado != null)
+                return certificado;
+            using RSA clave = RSA.Create(2048);
+            CertificateRequest pedido = new CertificateRequest(sujeto, clave, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            SubjectAlternativeNameBuilder nombres = new SubjectAlternativeNameBuilder();
+            nombres.AddDnsName("localhost");
+            pedido.CertificateExtensions.Add(nombres.Build());
+            using X509Certificate2 creado = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(2));
+            certificado = X509CertificateLoader.LoadPkcs12(creado.Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.PersistKeySet);
+            propio.Add(certificado);
+            using X509Store raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+            raiz.Add(X509CertificateLoader.LoadCertificate(certificado.RawData));
+            return certificado;
+        }
+
         // La base en memoria de cada empresa, creada la primera vez que se pide.
         internal SqliteConnection Empresa(string nombre)
         {
@@ -72,7 +100,8 @@ namespace KactusServer
             }
         }
 
-        // Una conexión es una sesión: preámbulo, mensajes (0x06) y fin (0x07); la inactividad la cierra.
+        // Una conexión es una sesión: preámbulo con paso a TLS (0x09), mensajes (0x06) y fin (0x07);
+        // la inactividad la cierra, y también un preámbulo que termina sin TLS.
         void Atender(TcpClient cliente)
         {
             using (cliente)
@@ -92,7 +121,19 @@ namespace KactusServer
                             case 0x00: lector.ReadBytes(2); break;
                             case 0x01: case 0x03: lector.ReadByte(); break;
                             case 0x02: lector.ReadBytes(lector.Read7BitEncodedInt()); break;
-                            case 0x0C: escritor.Write((byte)0x0B); break;
+                            case 0x09:
+                                lector.ReadString();
+                                escritor.Write((byte)0x0A);
+                                SslStream tls = new SslStream(red);
+                                tls.AuthenticateAsServer(Certificado);
+                                lector = new BinaryReader(tls);
+                                escritor = new BinaryWriter(tls);
+                                break;
+                            case 0x0C:
+                                if (!(lector.BaseStream is SslStream))
+                                    return;
+                                escritor.Write((byte)0x0B);
+                                break;
                             case 0x06:
                                 Message peticion = codificador.ReadMessage(new ArraySegment<byte>(lector.ReadBytes(lector.Read7BitEncodedInt())), Buffers);
                                 ArraySegment<byte> respuesta = codificador.WriteMessage(Responder(sesion, peticion), int.MaxValue, Buffers);

@@ -553,6 +553,8 @@ namespace KNmRnociBD
             this.g_valueA = valueA;
             this.g_valueB = valueB;
 
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IKNmRnociWCF>(valueA, valueB).Channel;
         }
 
