@@ -11,7 +11,7 @@ namespace KNmRnociBD
     [ComVisible(true), Guid("6F32D548-C2FD-4647-93FA-5C8D40149BC8")]
     public interface IAppServerClient
     {
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String servidor, String servicio);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
@@ -41,15 +41,15 @@ namespace KNmRnociBD
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
 
         public KNmRnoci()
         { }
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             int resultado = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (resultado == 1)
             {
@@ -548,14 +548,14 @@ namespace KNmRnociBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string servicio)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
+            this.g_servidor = servidor;
+            this.g_servicio = servicio;
 
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IKNmRnociWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKNmRnociWCF>(servidor, servicio).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e)
