@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KNmRnociBD.Tests
 {
-    // Jobs 14 to 16 of shared/DESIGN.md: lost sessions, server faults and Dispose.
+    // Lost sessions, server faults and Dispose.
     public class RecuperacionTests
     {
         static readonly int Puerto = ServidorKactus.Iniciar(0, "admin", "clave", 2);

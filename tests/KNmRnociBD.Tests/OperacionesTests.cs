@@ -24,12 +24,12 @@ namespace KNmRnociBD.Tests
         }
     }
 
-    // Jobs 1 to 13 of shared/DESIGN.md, through KNmRnoci against the stand-in server.
-    public class TrabajosTests : IClassFixture<Servidor>
+    // Each operation, through KNmRnoci against the stand-in server.
+    public class OperacionesTests : IClassFixture<Servidor>
     {
         readonly Servidor servidor;
 
-        public TrabajosTests(Servidor servidor)
+        public OperacionesTests(Servidor servidor)
         {
             this.servidor = servidor;
         }
