@@ -114,7 +114,7 @@ namespace KNmRnociBD
                 CommandText = "";
             if (Params is System.DBNull)
                 Params = "";
-            if (Params is Object[] && !(Params is System.DBNull))
+            if (Params is Object[])
                 arrParams = (Object[])Params;
             else
             {
@@ -453,9 +453,7 @@ namespace KNmRnociBD
 
                 object[] data_in = (object[])pDataIN;
 
-                int resultado = com.GenerarRMT(data_in);
-
-                return resultado;
+                return com.GenerarRMT(data_in);
             }
             catch (FaultException exc)
             {
